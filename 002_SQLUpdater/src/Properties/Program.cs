@@ -1,0 +1,804 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.Resources;
+using System.Text.RegularExpressions;
+
+namespace SQLUpdater.Properties
+{
+    [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
+    [DebuggerNonUserCode]
+    internal class ResourceMySQL_V1
+    {
+        private static ResourceManager resourceMan;
+
+        private static CultureInfo resourceCulture;
+
+        internal ResourceMySQL_V1()
+        {
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static ResourceManager ResourceManager
+        {
+            get
+            {
+                if (resourceMan == null)
+                {
+                    resourceMan = new ResourceManager("SQLUpdater.Properties.ResourceMySQL_V1", typeof(ResourceMySQL_V1).Assembly);
+                }
+                return resourceMan;
+            }
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static CultureInfo Culture
+        {
+            get
+            {
+                return resourceCulture;
+            }
+            set
+            {
+                resourceCulture = value;
+            }
+        }
+
+        internal static string CreateTable1
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable1", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable10
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable10", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable11
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable11", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable12
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable12", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable13
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable13", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable14
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable14", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable15
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable15", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable16
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable16", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable17
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable17", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable18
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable18", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable19
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable19", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable2
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable2", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable20
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable20", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable21
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable21", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable22
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable22", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable23
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable23", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable24
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable24", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable25
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable25", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable26
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable26", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable27
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable27", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable28
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable28", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable29
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable29", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable3
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable3", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable30
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable30", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable31
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable31", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable32
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable32", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable33
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable33", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable34
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable34", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable35
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable35", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable36
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable36", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable4
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable4", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable5
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable5", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable6
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable6", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable7
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable7", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable8
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable8", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable9
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable9", resourceCulture);
+            }
+        }
+
+        internal static string MySql1
+        {
+            get
+            {
+                return ResourceManager.GetString("MySql1", resourceCulture);
+            }
+        }
+    }
+
+    [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
+    [DebuggerNonUserCode]
+    internal class ResourcePostgreSQL_V1
+    {
+        private static ResourceManager resourceMan;
+
+        private static CultureInfo resourceCulture;
+
+        internal ResourcePostgreSQL_V1()
+        {
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static ResourceManager ResourceManager
+        {
+            get
+            {
+                if (resourceMan == null)
+                {
+                    resourceMan = new ResourceManager("SQLUpdater.Properties.ResourcePostgreSQL_V1", typeof(ResourcePostgreSQL_V1).Assembly);
+                }
+                return resourceMan;
+            }
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static CultureInfo Culture
+        {
+            get
+            {
+                return resourceCulture;
+            }
+            set
+            {
+                resourceCulture = value;
+            }
+        }
+
+        internal static string CreateTable1
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable1", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable10
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable10", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable11
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable11", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable12
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable12", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable13
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable13", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable14
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable14", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable15
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable15", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable16
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable16", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable17
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable17", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable18
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable18", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable19
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable19", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable2
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable2", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable20
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable20", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable21
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable21", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable22
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable22", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable23
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable23", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable24
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable24", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable25
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable25", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable26
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable26", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable27
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable27", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable28
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable28", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable29
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable29", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable3
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable3", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable30
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable30", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable31
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable31", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable32
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable32", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable33
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable33", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable34
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable34", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable35
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable35", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable36
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable36", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable37
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable37", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable4
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable4", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable5
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable5", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable6
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable6", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable7
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable7", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable8
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable8", resourceCulture);
+            }
+        }
+
+        internal static string CreateTable9
+        {
+            get
+            {
+                return ResourceManager.GetString("CreateTable9", resourceCulture);
+            }
+        }
+
+        internal static string MySql1
+        {
+            get
+            {
+                return ResourceManager.GetString("MySql1", resourceCulture);
+            }
+        }
+    }
+}
+namespace GALVANOR.Applications.SQLUpdater
+{
+    public static class CommandLineOptions
+    {
+        private static Dictionary<string, string> _cmdOptions;
+
+        public static int Count
+        {
+            get
+            {
+                return CommandLineOptions._cmdOptions.Count;
+            }
+        }
+
+        public static void ParseArguments()
+        {
+            string[] args = CommandLineOptions.GetCommandLineArguments();
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i].StartsWith("\""))
+                {
+                    args[i] = args[i].Substring(1, args[i].Length - 1);
+                }
+                if (args[i].EndsWith("\""))
+                {
+                    args[i] = args[i].Substring(0, args[i].Length - 1);
+                }
+            }
+            if (CommandLineOptions._cmdOptions == null)
+            {
+                CommandLineOptions._cmdOptions = new Dictionary<string, string>();
+            }
+            bool expectValue = false;
+            string currentKey = string.Empty;
+            Regex optionPattern = new Regex("^[/-]{1}\\w{1}.*$", RegexOptions.IgnoreCase);
+            foreach (string arg in args)
+            {
+                if (optionPattern.IsMatch(arg))
+                {
+                    expectValue = true;
+                    currentKey = arg.Substring(1);
+                    CommandLineOptions._cmdOptions[currentKey] = string.Empty;
+                }
+                else if (expectValue)
+                {
+                    CommandLineOptions._cmdOptions[currentKey] = arg;
+                    expectValue = false;
+                }
+            }
+        }
+
+        private static string[] GetCommandLineArguments()
+        {
+            List<string> arguments = new List<string>();
+            string commandLine = Environment.CommandLine;
+            string current = string.Empty;
+            bool inQuotes = false;
+            for (int i = 0; i < commandLine.Length; i++)
+            {
+                string character = commandLine.Substring(i, 1);
+                if (character == " " && !inQuotes && current.Length > 0)
+                {
+                    arguments.Add(current);
+                    current = string.Empty;
+                }
+                if (character == "\"")
+                {
+                    if ((inQuotes && i + 1 < commandLine.Length && commandLine.Substring(i + 1, 1) == " ") || i + 1 == commandLine.Length)
+                    {
+                        inQuotes = !inQuotes;
+                    }
+                    else if (!inQuotes && current.Length == 0)
+                    {
+                        inQuotes = !inQuotes;
+                    }
+                    else
+                    {
+                        current += character;
+                    }
+                }
+                else
+                {
+                    if (!(character == " ") || inQuotes)
+                    {
+                        current += character;
+                    }
+                }
+            }
+            if (current.Length > 0)
+            {
+                arguments.Add(current);
+            }
+            return arguments.ToArray();
+        }
+
+        public static bool GetOption(string key, out string value)
+        {
+            if (CommandLineOptions._cmdOptions == null)
+            {
+                CommandLineOptions.ParseArguments();
+            }
+            return CommandLineOptions._cmdOptions.TryGetValue(key, out value);
+        }
+
+        public static bool GetOption(string key)
+        {
+            if (CommandLineOptions._cmdOptions == null)
+            {
+                CommandLineOptions.ParseArguments();
+            }
+            string value;
+            return CommandLineOptions._cmdOptions.TryGetValue(key, out value);
+        }
+    }
+}

@@ -10,6 +10,26 @@ using System.Xml;
 
 namespace SQLUpdater
 {
+    /// <summary>
+    /// The steps that Program runs on the IIS that is installed: IIS7Updater for IIS 7 and up, IIS6Updater before.
+    /// </summary>
+    interface IISUpdater
+    {
+        bool IISInstalled { get; }
+
+        string CeiPort { get; }
+
+        void CreateWebApplications(string path);
+
+        void CreateApplicationPool();
+
+        void SetAuthenticationMode(string application);
+
+        void ConfigureWebsites(string user, string password, string server, string port, string database, string path, string httpPort);
+
+        void RestartApplicationPool();
+    }
+
     class IIS6Updater : IISUpdater
     {
         public static string solution = "CrosscapEnterprise";
@@ -205,11 +225,11 @@ namespace SQLUpdater
             string uri;
             if (node.InnerText.ToLower().Contains("https://"))
             {
-                uri = string.Format("https://{0}:{1}/{2}/Enterprise.asmx", System.Net.Dns.GetHostEntry("").HostName, 443, IIS6Updater.websiteCEI);
+                uri = string.Format("https://{0}:{1}/{2}/Enterprise.asmx", System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName, 443, IIS6Updater.websiteCEI);
             }
             else
             {
-                uri = string.Format("http://{0}:{1}/{2}/Enterprise.asmx", System.Net.Dns.GetHostEntry("").HostName, httpPort, IIS6Updater.websiteCEI);
+                uri = string.Format("http://{0}:{1}/{2}/Enterprise.asmx", System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName, httpPort, IIS6Updater.websiteCEI);
             }
             node.InnerText = uri;
 

@@ -689,6 +689,127 @@ namespace SQLUpdater.Properties
 }
 namespace GALVANOR.Applications.SQLUpdater
 {
+    using System.Data.Common;
+    using System.Windows.Forms;
+    using MySqlConnector;
+    using Npgsql;
+    using global::SQLUpdater;
+    using global::SQLUpdater.Properties;
+
+    public static class Program
+    {
+        public static bool silentInstall;
+
+        /// <summary>
+        /// Runs the steps whose options are given: the company name, the database tables, then the IIS web
+        /// applications. An error is shown in a message box, or on the console with /silent, and gives 1.
+        /// </summary>
+        [STAThread]
+        public static int Main()
+        {
+            silentInstall = CommandLineOptions.GetOption("silent");
+            try
+            {
+                string oldCompany, newCompany, product;
+                if (CommandLineOptions.GetOption("oldcompany", out oldCompany) && CommandLineOptions.GetOption("newcompany", out newCompany) && CommandLineOptions.GetOption("product", out product))
+                {
+                    CompanyUpdater.Update(oldCompany, newCompany, product);
+                }
+
+                string provider, server, port, database, user, password, path;
+                CommandLineOptions.GetOption("server", out server);
+                CommandLineOptions.GetOption("port", out port);
+                CommandLineOptions.GetOption("database", out database);
+                CommandLineOptions.GetOption("user", out user);
+                CommandLineOptions.GetOption("password", out password);
+                if (CommandLineOptions.GetOption("provider", out provider))
+                {
+                    UpdateDatabase(provider, server, port, database, user, password);
+                }
+
+                if (CommandLineOptions.GetOption("path", out path))
+                {
+                    IISUpdater updater = new IIS7Updater();
+                    if (!updater.IISInstalled)
+                    {
+                        updater = new IIS6Updater();
+                    }
+                    updater.CreateWebApplications(path);
+                    updater.CreateApplicationPool();
+                    updater.SetAuthenticationMode(IIS6Updater.websiteCEI);
+                    updater.SetAuthenticationMode(IIS6Updater.websiteCEWI);
+                    updater.ConfigureWebsites(user, password, server, port, database, path, updater.CeiPort);
+                    updater.RestartApplicationPool();
+                }
+            }
+            catch (Exception e)
+            {
+                if (!silentInstall)
+                {
+                    MessageBox.Show(e.ToString());
+                }
+                else
+                {
+                    Console.Write(e.ToString());
+                }
+                return 1;
+            }
+            return 0;
+        }
+
+        private static void UpdateDatabase(string provider, string server, string port, string database, string user, string password)
+        {
+            if (string.Equals(provider, "MySQL", StringComparison.OrdinalIgnoreCase))
+            {
+                MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder { Server = server, Port = uint.Parse(port), Database = database, UserID = user, Password = password };
+                using (DbConnection connection = new MySqlConnection(builder.ConnectionString))
+                {
+                    connection.Open();
+                    RunScripts(connection, ResourceMySQL_V1.ResourceManager);
+                }
+            }
+            else if (string.Equals(provider, "PostgreSQL", StringComparison.OrdinalIgnoreCase))
+            {
+                NpgsqlConnectionStringBuilder builder = new NpgsqlConnectionStringBuilder { Host = server, Port = int.Parse(port), Database = database, Username = user, Password = password };
+                using (DbConnection connection = new NpgsqlConnection(builder.ConnectionString))
+                {
+                    connection.Open();
+                    RunScripts(connection, ResourcePostgreSQL_V1.ResourceManager);
+                    RunScripts(connection, ResourcePostgreSQL_V2_9.ResourceManager);
+                }
+            }
+            else
+            {
+                throw new ApplicationException(string.Format("Unknown database provider '{0}'.", provider));
+            }
+        }
+
+        /// <summary>
+        /// Runs the resource's MySql1 where it has one, then CreateTable1, CreateTable2, ... in number order.
+        /// </summary>
+        private static void RunScripts(DbConnection connection, ResourceManager scripts)
+        {
+            Execute(connection, scripts.GetString("MySql1"));
+            string script;
+            for (int number = 1; (script = scripts.GetString("CreateTable" + number)) != null; number++)
+            {
+                Execute(connection, script);
+            }
+        }
+
+        private static void Execute(DbConnection connection, string script)
+        {
+            if (script != null)
+            {
+                using (DbCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = script;
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+    }
+
     public static class CommandLineOptions
     {
         private static Dictionary<string, string> _cmdOptions;

@@ -186,6 +186,13 @@ namespace Tests
             Assert.Equal(1, run.ExitCode);
             Assert.Contains("Please, install IIS on your system.", run.Output);
 
+            RegistryKey(@"Software\Microsoft\InetStp", "MajorVersion", 10);
+            environment["IIS_APPLICATIONHOST_CONFIG"] = Path.Combine(folder, "applicationHost.config");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "applicationHost.config"), environment["IIS_APPLICATIONHOST_CONFIG"]);
+            run = SQLUpdater("/path \"" + Path.Combine(folder, "missing").Replace('/', '\\') + "\"");
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("DirectoryNotFoundException", run.Output);
+
             Assert.Equal(1, SQLUpdater(PostgreSQL + "wrong").ExitCode);
             Assert.Equal(1, SQLUpdater(MySQL + "wrong").ExitCode);
         }

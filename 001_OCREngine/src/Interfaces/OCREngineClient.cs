@@ -21,7 +21,6 @@ namespace GALVANOR.Applications.Interfaces
         public OCREngineClient(bool useABBYY)
         {
             this.useABBYY = useABBYY;
-            RecognitionCulture = CultureInfo.CurrentCulture;
         }
 
         /// <summary>

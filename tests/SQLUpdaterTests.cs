@@ -39,20 +39,24 @@ namespace Tests
         /// </summary>
         private void RegistryKey(string key, params object[] values)
         {
-            string path = Path.Combine(environment["MONO_REGISTRY_PATH"], "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
-            Directory.CreateDirectory(path);
+            string path = RegistryFile(key);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             XElement xml = new XElement("values");
             for (int i = 0; i < values.Length; i += 2)
             {
                 xml.Add(new XElement("value", new XAttribute("name", values[i]), new XAttribute("type", values[i + 1] is int ? "int" : "string"), values[i + 1]));
             }
-            xml.Save(Path.Combine(path, "values.xml"));
+            xml.Save(path);
+        }
+
+        private string RegistryFile(string key)
+        {
+            return Path.Combine(environment["MONO_REGISTRY_PATH"], "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
         }
 
         private string RegistryValue(string key, string name)
         {
-            string path = Path.Combine(environment["MONO_REGISTRY_PATH"], "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
-            return XElement.Load(path).Elements("value").Single(value => (string)value.Attribute("name") == name).Value;
+            return XElement.Load(RegistryFile(key)).Elements("value").Single(value => (string)value.Attribute("name") == name).Value;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace SQLUpdater
                 return 0;
 	        }
             var currentcompanypath = Path.GetDirectoryName(currentpath);
-            var newpath = Regex.Replace(currentpath, oldCompany, newCompany, RegexOptions.IgnoreCase);
+            var newpath = Regex.Replace(currentpath, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
             var newcompanypath = Path.GetDirectoryName(newpath);
             var installationDirectory = currentpath;
 
@@ -52,8 +52,8 @@ namespace SQLUpdater
                     Trace.TraceInformation(link.IconLocation);
                     if (link.TargetPath.ToLower().Contains(oldCompany.ToLower()) == true || link.WorkingDirectory.ToLower().Contains(oldCompany.ToLower()) == true)
                     {
-                        link.TargetPath = Regex.Replace(link.TargetPath, oldCompany, newCompany, RegexOptions.IgnoreCase);
-                        link.WorkingDirectory = Regex.Replace(link.WorkingDirectory, oldCompany, newCompany, RegexOptions.IgnoreCase);
+                        link.TargetPath = Regex.Replace(link.TargetPath, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+                        link.WorkingDirectory = Regex.Replace(link.WorkingDirectory, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
                         link.Save();
                     }
                 }
@@ -98,7 +98,7 @@ namespace SQLUpdater
             foreach (var fileName in Directory.EnumerateFiles(newPath, "*.config", SearchOption.AllDirectories).Where(x => x.ToLower().Contains("tempbatches") == true))
             {
                 var data = File.ReadAllText(fileName);
-                File.WriteAllText(fileName, Regex.Replace(data, @"\\" + oldCompany + @"\\", @"\" + newCompany + @"\", RegexOptions.IgnoreCase));
+                File.WriteAllText(fileName, Regex.Replace(data, @"\\" + Regex.Escape(oldCompany) + @"\\", @"\" + newCompany + @"\", RegexOptions.IgnoreCase));
             }
         }
 
@@ -130,7 +130,7 @@ namespace SQLUpdater
 				var registryKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SYSTEM\CurrentControlSet\Services\ExportEngine {0} {1}", productName, nEE), true);
                 if (registryKey != null)
                 {
-					var val = Regex.Replace(registryKey.GetValue("ImagePath").ToString(), oldCompany, newCompany, RegexOptions.IgnoreCase);
+					var val = Regex.Replace(registryKey.GetValue("ImagePath").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
 						registryKey.SetValue("ImagePath", val);
                 }
 			}
@@ -157,13 +157,13 @@ namespace SQLUpdater
 			}
             if (registryKey != null)
             {
-                string val = Regex.Replace(registryKey.GetValue("DisplayIcon").ToString(), oldCompany, newCompany, RegexOptions.IgnoreCase);
+                string val = Regex.Replace(registryKey.GetValue("DisplayIcon").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
                 registryKey.SetValue("DisplayIcon", val);
 
-                val = Regex.Replace(registryKey.GetValue("InstallLocation").ToString(), oldCompany, newCompany, RegexOptions.IgnoreCase);
+                val = Regex.Replace(registryKey.GetValue("InstallLocation").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
                 registryKey.SetValue("InstallLocation", val);
 
-                val = Regex.Replace(registryKey.GetValue("UninstallString").ToString(), oldCompany, newCompany, RegexOptions.IgnoreCase);
+                val = Regex.Replace(registryKey.GetValue("UninstallString").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
                 registryKey.SetValue("UninstallString", val);
 
                 registryKey.SetValue("Publisher", newCompany);

@@ -152,6 +152,18 @@ namespace Tests
         }
 
         [Fact]
+        public void MovesAnInstallationWithoutProgramDataOrShortcuts()
+        {
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string installation = Path.Combine(folder, "OldCorp" + id, "Scan Suite");
+            Directory.CreateDirectory(installation);
+            RegistryKey(@"Software\NewCorp" + id + @"\Scan Suite", "InstallationDirectory", installation);
+
+            Assert.Equal(0, SQLUpdater(string.Format("/oldcompany OldCorp{0} /newcompany NewCorp{0} /product \"Scan Suite\"", id)).ExitCode);
+            Assert.Equal(Path.Combine(folder, "NewCorp" + id, "Scan Suite"), RegistryValue(@"Software\NewCorp" + id + @"\Scan Suite", "InstallationDirectory"));
+        }
+
+        [Fact]
         public void SetsUpTheIISWebApplications()
         {
             RegistryKey(@"Software\Microsoft\InetStp", "MajorVersion", 10);

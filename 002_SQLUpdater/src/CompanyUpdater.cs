@@ -40,6 +40,10 @@ namespace SQLUpdater
             // update menu
             var commonStartMenuFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu);
             var programsFolder = commonStartMenuFolder + "\\Programs\\" + newCompany + "\\" + productName;
+            if (Directory.Exists(programsFolder) == false)
+            {
+                return;
+            }
             var shell = new IWshRuntimeLibrary.WshShell();
             var files = Directory.EnumerateFileSystemEntries(programsFolder);
             foreach (var file in files)
@@ -89,7 +93,10 @@ namespace SQLUpdater
                     Directory.Delete(currentcompanypath);
                 }
             }
-            MoveTempBatches(oldCompany, newCompany, newFolder);
+            if (Directory.Exists(newFolder) == true)
+            {
+                MoveTempBatches(oldCompany, newCompany, newFolder);
+            }
         }
 
         private static void MoveTempBatches(string oldCompany, string newCompany, string newPath)

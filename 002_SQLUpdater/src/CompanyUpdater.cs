@@ -58,6 +58,7 @@ namespace SQLUpdater
                     {
                         link.TargetPath = Regex.Replace(link.TargetPath, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
                         link.WorkingDirectory = Regex.Replace(link.WorkingDirectory, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+                        link.IconLocation = Regex.Replace(link.IconLocation, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
                         link.Save();
                     }
                 }

@@ -190,6 +190,7 @@ namespace Tests
 
             XElement webConfig = XElement.Load(Path.Combine(folder, "CrosscapEnterpriseWebInterface", "Web.config"));
             Assert.Contains("Server=db.local;Port=5433;Database=ce;Uid=ceuser;Pwd=secret;", (string)webConfig.Element("connectionStrings").Element("add").Attribute("connectionString"));
+            Assert.Equal("PostgreSQL", (string)webConfig.Element("appSettings").Element("add").Attribute("value"));
             Assert.Equal(string.Format("http://{0}:8080/CEI/Enterprise.asmx", System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName), webConfig.Descendants("value").First().Value);
             XNamespace ns = "http://schemas.microsoft.com/.NetConfiguration/v2.0";
             Assert.Contains("Pwd=secret;", (string)XElement.Load(Path.Combine(folder, "CrosscapEnterpriseInterface", "Web.config")).Element(ns + "connectionStrings").Element(ns + "add").Attribute("connectionString"));

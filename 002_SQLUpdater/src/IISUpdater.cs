@@ -370,13 +370,12 @@ namespace SQLUpdater
             XmlNode node = doc.SelectSingleNode("/ns:configuration/ns:appSettings", ns);
             foreach (XmlNode config in node.ChildNodes)
             {
-                // Every child of appSettings is expected to carry a key attribute. A child without
-                // one, such as an XML comment, makes this throw.
-                if (config.Attributes["key"].Value == "Provider")
+                // A child without a key attribute, such as an XML comment, is passed over.
+                if (config.Attributes?["key"]?.Value == "Provider")
                 {
                     config.Attributes["value"].Value = "PostgreSQL";
                 }
-                else if (config.Attributes["key"].Value == "ChartImageHandler")
+                else if (config.Attributes?["key"]?.Value == "ChartImageHandler")
                 {
                     // With tempDir "C:\App\Temp", the value becomes
                     // "storage=file;timeout=20;dir=C:\App\Temp\;".

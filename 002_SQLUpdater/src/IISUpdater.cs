@@ -543,9 +543,20 @@ namespace SQLUpdater
             string appPoolName = "CrosscapEnterprise";
 
             System.DirectoryServices.DirectoryEntry root = new System.DirectoryServices.DirectoryEntry(string.Format("IIS://localhost/W3SVC/AppPools"));
-            // Children.Add fails if a pool with this name already exists. This variant does not
-            // check for one first.
-            System.DirectoryServices.DirectoryEntry appPool = root.Children.Add(appPoolName, "IIsApplicationPool");
+            // Children.Add fails if a pool with this name already exists, so a pool left by an
+            // earlier run is looked up first and set up again.
+            System.DirectoryServices.DirectoryEntry appPool = null;
+            foreach (System.DirectoryServices.DirectoryEntry pool in root.Children)
+            {
+                if (pool.Name == appPoolName)
+                {
+                    appPool = pool;
+                }
+            }
+            if (appPool == null)
+            {
+                appPool = root.Children.Add(appPoolName, "IIsApplicationPool");
+            }
             appPool.Properties["managedRuntimeVersion"].Value = "v4.0";
             appPool.InvokeSet("ManagedPipelineMode", 1);
             appPool.CommitChanges();
@@ -559,13 +570,12 @@ namespace SQLUpdater
             // itself rather than its site.
             System.DirectoryServices.DirectoryEntry vDir = GetWebApplication(name, false);
 
-            if (vDir.SchemaClassName.ToString().EndsWith("VirtualDir"))
+            if (vDir != null && vDir.SchemaClassName.ToString().EndsWith("VirtualDir"))
             {
                 object[] paramArray = new object[] { 0, appPoolName, true };
                 vDir.Invoke("AppCreate3", paramArray);
-                // The assignment is set on the entry object but is not followed by CommitChanges
-                // in this method.
                 vDir.Properties["AppIsolated"][0] = "2";
+                vDir.CommitChanges();
 
                 vDir = null;
                 return true;

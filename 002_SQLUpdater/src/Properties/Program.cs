@@ -818,6 +818,10 @@ namespace GALVANOR.Applications.SQLUpdater
         {
             get
             {
+                if (CommandLineOptions._cmdOptions == null)
+                {
+                    CommandLineOptions.ParseArguments();
+                }
                 return CommandLineOptions._cmdOptions.Count;
             }
         }

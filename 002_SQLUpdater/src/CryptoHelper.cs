@@ -52,7 +52,7 @@ namespace SQLUpdater
         {
             try 
             {
-                using (var fs = new FileStream(fileName, FileMode.Open))
+                using (var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 using (var cs = new CryptoStream(fs, CreateDecryptor(), CryptoStreamMode.Read))
                 {
                     var tmpMemoryStream = new MemoryStream();

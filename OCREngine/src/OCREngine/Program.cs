@@ -34,11 +34,11 @@ namespace OCREngine
                 // malformed values, which ends in the catch below.
                 if (args.Length == 8)
                 {
-                    string vsFolder = args[0];
+                    string source = args[0];
 
                     try
                     {
-                        if (File.Exists(vsFolder))
+                        if (File.Exists(source))
                         {
 
                             string target;
@@ -46,7 +46,7 @@ namespace OCREngine
                             // The result is written next to the input with a .txt extension, e.g.
                             // scan.tif gives scan.txt. Any older result is deleted first, so a
                             // leftover file is not taken for new output.
-                            target = Path.ChangeExtension(vsFolder, "txt");
+                            target = Path.ChangeExtension(source, "txt");
                             if (File.Exists(target))
                             {
                                 FileHelper.DeleteFile(target);
@@ -54,42 +54,40 @@ namespace OCREngine
 
                             // A "1" in the seventh argument selects the ABBYY engine; if it is not
                             // enabled the run stops with exit code 2 before any client is created.
-                            if (args[6].ToString() == "1" && !InterfaceManager.GetABBYYEnabled())
+                            if (args[6] == "1" && !InterfaceManager.GetABBYYEnabled())
                             {
                                 exitCode = 2;
                                 throw new ApplicationException("File does not exist");
                             }
 
-                            using (OCREngineClient aoc = new OCREngineClient(args[6].ToString() == "1"))
+                            using (OCREngineClient client = new OCREngineClient(args[6] == "1"))
                             {
-                                aoc.AutoRotate = bool.Parse(args[1]);
-                                aoc.Deskew = bool.Parse(args[2]);
-                                aoc.Despeckle = bool.Parse(args[3]);
-                                aoc.Invert = bool.Parse(args[4]);
-                                aoc.RecognitionCulture = new System.Globalization.CultureInfo(args[5]);
-                                aoc.ID = args[7].ToString();
-                                aoc.Recognize(vsFolder, target);
+                                client.AutoRotate = bool.Parse(args[1]);
+                                client.Deskew = bool.Parse(args[2]);
+                                client.Despeckle = bool.Parse(args[3]);
+                                client.Invert = bool.Parse(args[4]);
+                                client.RecognitionCulture = new System.Globalization.CultureInfo(args[5]);
+                                client.ID = args[7];
+                                client.Recognize(source, target);
                             }
                         }
                         else
                         {
-                            Logger.GetLogger("Advisor").Fatal(string.Format("Preview invalid. {0} Does not exist. Close Application and contact Support. Close Application and contact Support. ", vsFolder));
+                            Logger.GetLogger("Advisor").Fatal(string.Format("Preview invalid. {0} Does not exist. Close Application and contact Support. Close Application and contact Support. ", source));
                             Environment.Exit(exitCode);
                         }
                     }
-                    catch (Exception ert)
+                    catch (Exception e)
                     {
-                        Logger.GetLogger("Advisor").Fatal(ert.ToString());
+                        Logger.GetLogger("Advisor").Fatal(e.ToString());
 
                         // CreateNew throws if a .dat file already exists beside the input; that
                         // exception reaches the outer handler, which logs it and exits with the
                         // same code.
-                        using (FileStream fs = new FileStream(Path.ChangeExtension(vsFolder, "dat"), FileMode.CreateNew))
+                        using (FileStream fs = new FileStream(Path.ChangeExtension(source, "dat"), FileMode.CreateNew))
                         {
                             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                            BinaryWriter wr = new BinaryWriter(fs);
-                            formatter.Serialize(fs, ert);
-                            wr.Close();
+                            formatter.Serialize(fs, e);
                         }
 
                         Environment.Exit(exitCode);
@@ -99,21 +97,21 @@ namespace OCREngine
                 {
                     // In the queued form the engine flag is the sixth argument, because no file
                     // path precedes the settings.
-                    if (args[5].ToString() == "1" && !InterfaceManager.GetABBYYEnabled())
+                    if (args[5] == "1" && !InterfaceManager.GetABBYYEnabled())
                     {
                         exitCode = 2;
                         throw new ApplicationException("File does not exist");
                     }
 
-                    using (OCREngineClient aoc = new OCREngineClient(args[5].ToString() == "1"))
+                    using (OCREngineClient client = new OCREngineClient(args[5] == "1"))
                     {
-                        aoc.AutoRotate = bool.Parse(args[0]);
-                        aoc.Deskew = bool.Parse(args[1]);
-                        aoc.Despeckle = bool.Parse(args[2]);
-                        aoc.Invert = bool.Parse(args[3]);
-                        aoc.RecognitionCulture = new System.Globalization.CultureInfo(args[4]);
-                        aoc.ID = args[6].ToString();
-                        aoc.Recognize();
+                        client.AutoRotate = bool.Parse(args[0]);
+                        client.Deskew = bool.Parse(args[1]);
+                        client.Despeckle = bool.Parse(args[2]);
+                        client.Invert = bool.Parse(args[3]);
+                        client.RecognitionCulture = new System.Globalization.CultureInfo(args[4]);
+                        client.ID = args[6];
+                        client.Recognize();
                     }
                 }
                 else
@@ -123,9 +121,9 @@ namespace OCREngine
                 }
 
             }
-            catch (Exception ert)
+            catch (Exception e)
             {
-                Logger.GetLogger("Advisor").Fatal(ert.ToString());
+                Logger.GetLogger("Advisor").Fatal(e.ToString());
                 Environment.Exit(exitCode);
             }
 

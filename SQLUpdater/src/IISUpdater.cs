@@ -122,8 +122,8 @@ namespace SQLUpdater
 
         public virtual void ConfigureWebsites(string user, string password, string server, string port, string database, string path, string httpPort)
         {
-            string cepath = string.Format(@"{0}\{1}\Web.config", path, IIS6Updater.websiteCEWIPath);
-            string ceipath = string.Format(@"{0}\{1}\Web.config", path, IIS6Updater.websiteCEIPath);
+            string cewiWebConfig = string.Format(@"{0}\{1}\Web.config", path, IIS6Updater.websiteCEWIPath);
+            string ceiWebConfig = string.Format(@"{0}\{1}\Web.config", path, IIS6Updater.websiteCEIPath);
             string temp = path + @"\Temp";
             // CreateDirectory does nothing if the directory already exists, so repeated runs are
             // fine.
@@ -131,8 +131,8 @@ namespace SQLUpdater
             // The CEWI file is written without a namespace and gets every section, including
             // profile, membership, roles and the service URI. The CEI file below is namespaced and
             // gets only the shared sections. Both files share one temp directory.
-            ConfigureWebConfig(user, password, server, port, database, cepath, temp, httpPort, true, false);
-            ConfigureWebConfig(user, password, server, port, database, ceipath, temp, httpPort, false, true);
+            ConfigureWebConfig(user, password, server, port, database, cewiWebConfig, temp, httpPort, true, false);
+            ConfigureWebConfig(user, password, server, port, database, ceiWebConfig, temp, httpPort, false, true);
         }
 
         #region Private Methods
@@ -397,8 +397,8 @@ namespace SQLUpdater
             // Example: server "db", port "5432", database "ce", user "u" give
             // "Server=db;Port=5432;Database=ce;Uid=u;Pwd=...;Timeout=120". The values are
             // concatenated as given, with no escaping.
-            string ccString = "Server=" + server + ";Port=" + port + ";Database=" + database + ";Uid=" + user + ";Pwd=" + password + ";Timeout=120";
-            AddAttribute(doc, nodeConnectionString, "connectionString", ccString);
+            string connectionString = "Server=" + server + ";Port=" + port + ";Database=" + database + ";Uid=" + user + ";Pwd=" + password + ";Timeout=120";
+            AddAttribute(doc, nodeConnectionString, "connectionString", connectionString);
             AddAttribute(doc, nodeConnectionString, "providerName", "Npgsql.Npgsql.NpgsqlConnection");
         }
 
@@ -486,14 +486,14 @@ namespace SQLUpdater
                         {
                             if ((webEntry.SchemaClassName == "IIsWebVirtualDir") && (webEntry.Name == "ROOT"))
                             {
-                                foreach (System.DirectoryServices.DirectoryEntry o in webEntry.Children)
+                                foreach (System.DirectoryServices.DirectoryEntry virtualDir in webEntry.Children)
                                 {
-                                    if ((o.SchemaClassName == "IIsWebVirtualDir") && (o.Name == name))
+                                    if ((virtualDir.SchemaClassName == "IIsWebVirtualDir") && (virtualDir.Name == name))
                                     {
                                         // The first site that holds a matching directory wins, so
                                         // identically named directories on later sites are never
                                         // seen.
-                                        return (server) ? childEntry : o;
+                                        return (server) ? childEntry : virtualDir;
                                     }
                                 }
                             }
@@ -528,12 +528,12 @@ namespace SQLUpdater
 
             try
             {
-                System.DirectoryServices.DirectoryEntry dr = new System.DirectoryServices.DirectoryEntry(path);
-                if ((int)dr.InvokeGet("AppPoolState") == appPoolStateStarted)
+                System.DirectoryServices.DirectoryEntry appPool = new System.DirectoryServices.DirectoryEntry(path);
+                if ((int)appPool.InvokeGet("AppPoolState") == appPoolStateStarted)
                 {
-                    dr.Invoke("Stop", null);
+                    appPool.Invoke("Stop", null);
                 }
-                dr.Invoke("Start", null);
+                appPool.Invoke("Start", null);
             }
             catch (Exception exc) { }
         }
@@ -558,7 +558,7 @@ namespace SQLUpdater
                 appPool = root.Children.Add(appPoolName, "IIsApplicationPool");
             }
             appPool.Properties["managedRuntimeVersion"].Value = "v4.0";
-            appPool.InvokeSet("ManagedPipelineMode", 1);
+            appPool.InvokeSet("ManagedPipelineMode", (int)ManagedPipelineMode.Classic);
             appPool.CommitChanges();
             AssignVDirToAppPool(websiteCEI, appPoolName);
             AssignVDirToAppPool(websiteCEWI, appPoolName);
@@ -570,7 +570,7 @@ namespace SQLUpdater
             // itself rather than its site.
             System.DirectoryServices.DirectoryEntry vDir = GetWebApplication(name, false);
 
-            if (vDir != null && vDir.SchemaClassName.ToString().EndsWith("VirtualDir"))
+            if (vDir != null && vDir.SchemaClassName.EndsWith("VirtualDir"))
             {
                 object[] paramArray = new object[] { 0, appPoolName, true };
                 vDir.Invoke("AppCreate3", paramArray);

@@ -17,7 +17,7 @@ namespace SQLUpdater
                 return 0;
 	        }
             var currentcompanypath = Path.GetDirectoryName(currentpath);
-            var newpath = Regex.Replace(currentpath, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+            var newpath = ReplaceCompany(currentpath, oldCompany, newCompany);
             var newcompanypath = Path.GetDirectoryName(newpath);
             var installationDirectory = currentpath;
 
@@ -56,9 +56,9 @@ namespace SQLUpdater
                     Trace.TraceInformation(link.IconLocation);
                     if (link.TargetPath.ToLower().Contains(oldCompany.ToLower()) == true || link.WorkingDirectory.ToLower().Contains(oldCompany.ToLower()) == true)
                     {
-                        link.TargetPath = Regex.Replace(link.TargetPath, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
-                        link.WorkingDirectory = Regex.Replace(link.WorkingDirectory, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
-                        link.IconLocation = Regex.Replace(link.IconLocation, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+                        link.TargetPath = ReplaceCompany(link.TargetPath, oldCompany, newCompany);
+                        link.WorkingDirectory = ReplaceCompany(link.WorkingDirectory, oldCompany, newCompany);
+                        link.IconLocation = ReplaceCompany(link.IconLocation, oldCompany, newCompany);
                         link.Save();
                     }
                 }
@@ -138,7 +138,7 @@ namespace SQLUpdater
 				var registryKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SYSTEM\CurrentControlSet\Services\ExportEngine {0} {1}", productName, nEE), true);
                 if (registryKey != null)
                 {
-					var val = Regex.Replace(registryKey.GetValue("ImagePath").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+					var val = ReplaceCompany(registryKey.GetValue("ImagePath").ToString(), oldCompany, newCompany);
 						registryKey.SetValue("ImagePath", val);
                 }
 			}
@@ -165,13 +165,13 @@ namespace SQLUpdater
 			}
             if (registryKey != null)
             {
-                string val = Regex.Replace(registryKey.GetValue("DisplayIcon").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+                string val = ReplaceCompany(registryKey.GetValue("DisplayIcon").ToString(), oldCompany, newCompany);
                 registryKey.SetValue("DisplayIcon", val);
 
-                val = Regex.Replace(registryKey.GetValue("InstallLocation").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+                val = ReplaceCompany(registryKey.GetValue("InstallLocation").ToString(), oldCompany, newCompany);
                 registryKey.SetValue("InstallLocation", val);
 
-                val = Regex.Replace(registryKey.GetValue("UninstallString").ToString(), Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
+                val = ReplaceCompany(registryKey.GetValue("UninstallString").ToString(), oldCompany, newCompany);
                 registryKey.SetValue("UninstallString", val);
 
                 registryKey.SetValue("Publisher", newCompany);
@@ -197,6 +197,14 @@ namespace SQLUpdater
         private static bool IsDirectoryEmpty(string path)
         {
             return !Directory.EnumerateFileSystemEntries(path).Any();
+        }
+
+        /// <summary>
+        /// Replaces the old company name anywhere in value, without regard to case; the name is matched literally.
+        /// </summary>
+        private static string ReplaceCompany(string value, string oldCompany, string newCompany)
+        {
+            return Regex.Replace(value, Regex.Escape(oldCompany), newCompany, RegexOptions.IgnoreCase);
         }
     }
 }
